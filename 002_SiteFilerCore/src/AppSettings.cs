@@ -14,8 +14,8 @@ public sealed class AppSettings
     public double WorkdayGapHours { get; set; } = 6;
     public bool CopyInsteadOfMove { get; set; } = true;
     public bool GeneratePrintableHtmlSheet { get; set; } = true;
-    public FilingStructureMode StructureMode { get; set; } = FilingStructureMode.CustomerToJob;
-    public CategoryFolderMode CategoryFolders { get; set; } = CategoryFolderMode.ClusterOnly;
+    public FilingStructureMode StructureMode { get; set; } = FilingStructureMode.EventsByPlaceAndDate;
+    public CategoryFolderMode CategoryFolders { get; set; } = CategoryFolderMode.None;
 
     /// <summary>Keep the main window above other apps.</summary>
     public bool StayOnTop { get; set; }

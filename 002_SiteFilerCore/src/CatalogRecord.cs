@@ -4,17 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace SiteFiler.Core;
 
-/// <summary>Contractor document taxonomy.</summary>
-public enum ContractorDocKind
-{
-    GeneralPhoto,
-    PermitCard,
-    DeliveryTicket,
-    WhiteboardNotes,
-    RebarPrePour,
-    BlueprintOrSpec,
-}
-
 /// <summary>An indexed, filed or already-filed photo in the shop's catalog.</summary>
 public sealed record CatalogRecord
 {

@@ -65,6 +65,25 @@ namespace SiteFiler.Core
             }
         }
 
+        /// <summary>
+        /// Writes every record as the JSON list Load reads, to ghost_catalog.json in the folder.
+        /// Best effort, like AppSettings.Save: IO and permission failures are swallowed.
+        /// </summary>
+        public void Save(string folder)
+        {
+            lock (sync)
+            {
+                try
+                {
+                    Directory.CreateDirectory(folder);
+                    File.WriteAllText(Path.Combine(folder, "ghost_catalog.json"), JsonSerializer.Serialize(records));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+
         public void UpsertRange(IEnumerable<CatalogRecord> items)
         {
             lock (sync)
