@@ -219,8 +219,8 @@ public static partial class OcrEngine
         {
             tags.Add(psiMatch.Groups[1].Value + " PSI");
         }
-        // Because the number group allows letters, text such as "PERMIT APPROVED" yields "Permit
-        // #APPROVED"; the group takes 4 to 14 characters.
+        // A number takes 4 to 14 letters, digits or dashes with at least one digit, so words such
+        // as "PERMIT APPROVED" are passed over for the real number.
         var permitNo = PermitNumRegex().Match(combined);
         if (permitNo.Success)
         {
@@ -510,10 +510,10 @@ foreach ($line in $files) {
     [GeneratedRegex(@"\b(3000|3500|4000|4500|5000|6000)\s*PSI\b", RegexOptions.Compiled)]
     private static partial Regex PsiRegex();
 
-    [GeneratedRegex(@"PERMIT\s*(?:NO\.?|#|NUMBER)?\s*[:\-]?\s*([A-Z0-9\-]{4,14})", RegexOptions.Compiled)]
+    [GeneratedRegex(@"PERMIT\s*(?:NO\.?|#|NUMBER)?\s*[:\-]?\s*((?=[A-Z0-9\-]{0,13}\d)[A-Z0-9\-]{4,14})", RegexOptions.Compiled)]
     private static partial Regex PermitNumRegex();
 
-    [GeneratedRegex(@"TICKET\s*(?:NO\.?|#|NUMBER)?\s*[:\-]?\s*([A-Z0-9\-]{4,14})", RegexOptions.Compiled)]
+    [GeneratedRegex(@"TICKET\s*(?:NO\.?|#|NUMBER)?\s*[:\-]?\s*((?=[A-Z0-9\-]{0,13}\d)[A-Z0-9\-]{4,14})", RegexOptions.Compiled)]
     private static partial Regex TicketNumRegex();
 
     [GeneratedRegex(@"\b(\d{1,3}(?:\.\d)?)\s*(?:CY|CUBIC\s*YARDS?|YDS)\b", RegexOptions.Compiled)]
