@@ -8,7 +8,7 @@ namespace SiteFiler.Core;
 public sealed class AppSettings
 {
     public string OutputRootFolder { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "GroupedPhonePhotos");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify), "GroupedPhonePhotos");
 
     public double ClusterRadiusMeters { get; set; } = 200;
     public double WorkdayGapHours { get; set; } = 6;
@@ -41,7 +41,7 @@ public sealed class AppSettings
     {
         // Older installs wrote to a SiteFiler folder; if that exists and the new folder doesn't,
         // move it once so settings and catalog survive the rename.
-        string parent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Brightfield");
+        string parent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Brightfield");
         string current = Path.Combine(parent, "PhotoOffload");
         string legacy = Path.Combine(parent, "SiteFiler");
         try

@@ -32,4 +32,16 @@ public class PhotoCategorizerTests
         Assert.Equal(PhotoCategory.Food, orange.Category);
         Assert.Equal(PhotoCategory.Screenshots, screenshot.Category);
     }
+
+    [Fact]
+    public void ScreenshotNamesWinAndPaperworkIsDocumentsUnlessThePictureIsSpecific()
+    {
+        var screenshot = new JobPhoto { SourcePath = "/s.png", FileName = "Screenshot_1.png", DocKind = ContractorDocKind.PermitCard };
+        var permit = new JobPhoto { SourcePath = "/p.jpg", FileName = "IMG_1.jpg", DocKind = ContractorDocKind.PermitCard };
+
+        Assert.Equal(PhotoCategory.Screenshots, PhotoCategorizer.Decide(screenshot, PhotoCategory.Food));
+        Assert.Equal(PhotoCategory.Documents, PhotoCategorizer.Decide(permit, null));
+        Assert.Equal(PhotoCategory.Documents, PhotoCategorizer.Decide(permit, PhotoCategory.Misc));
+        Assert.Equal(PhotoCategory.Food, PhotoCategorizer.Decide(permit, PhotoCategory.Food));
+    }
 }

@@ -25,5 +25,50 @@ public class PhotoFilerTests
         catalog.Load(Path.Combine(output, "ghost_catalog.json"));
         var hit = Assert.Single(catalog.Search("lumber"));
         Assert.Equal(Path.Combine(folder, "b.jpg"), hit.FiledPath);
+        Assert.True(System.IO.File.Exists(Path.Combine(folder, "job_manifest.json")));
+        Assert.True(System.IO.File.Exists(Path.Combine(folder, "Job_Photo_Sheet.html")));
+        Assert.Equal("Lumber delivery for the deck", System.IO.File.ReadAllText(Path.Combine(folder, "b.jpg.ocr.txt")));
+    }
+
+    [Fact]
+    public async Task ASecondRunSkipsTheSamePhotoAndRenamesADifferentOneOfTheSameName()
+    {
+        using var tmp = new TempDir();
+        using var other = new TempDir();
+        var output = Path.Combine(tmp.Path, "out");
+        var cluster = new PhotoCluster { Date = new DateOnly(2024, 3, 15), CustomCustomerFolder = "Smith" };
+        cluster.Photos.Add(tmp.Photo("a.jpg", "first"));
+        await File(cluster, output);
+
+        var again = await File(cluster, output);
+        var clash = new PhotoCluster { Date = new DateOnly(2024, 3, 15), CustomCustomerFolder = "Smith" };
+        clash.Photos.Add(other.Photo("a.jpg", "another picture"));
+        await File(clash, output);
+
+        Assert.Equal((0, 1), (again.PhotosCopied, again.DuplicatesSkipped));
+        Assert.Equal("another picture", System.IO.File.ReadAllText(Path.Combine(output, "Events", "Smith", "2024-03-15", "a_2.jpg")));
+    }
+
+    [Fact]
+    public async Task CategoryFolderModesPlaceFilesAsDescribed()
+    {
+        using var tmp = new TempDir();
+        foreach (var (mode, expected) in new[]
+        {
+            (CategoryFolderMode.InsideEvent, Path.Combine("Events", "Smith", "2024-03-15", "Food", "a.jpg")),
+            (CategoryFolderMode.CategoryFirst, Path.Combine("Food", "Events", "Smith", "2024-03-15", "a.jpg")),
+        })
+        {
+            var cluster = new PhotoCluster { Date = new DateOnly(2024, 3, 15), CustomCustomerFolder = "Smith" };
+            var photo = tmp.Photo("a.jpg");
+            photo.Category = PhotoCategory.Food;
+            cluster.Photos.Add(photo);
+            var output = Path.Combine(tmp.Path, mode.ToString());
+
+            await File(cluster, output, mode);
+
+            Assert.Equal(Path.Combine(output, expected), photo.FiledPath);
+            Assert.True(System.IO.File.Exists(photo.FiledPath));
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using SiteFiler.Core;
 
 namespace SiteFiler.Tests;
@@ -31,12 +32,22 @@ public sealed class TempDir : IDisposable
 
 internal static class TestSetup
 {
-    /// <summary>Points the user's folders (AppSettings.Folder among them) at a temporary folder before any test runs.</summary>
+    /// <summary>
+    /// Points the user's folders (AppSettings.Folder among them) at a temporary folder before any
+    /// test runs, for .NET and for native libraries (ONNX Runtime keeps a cache under HOME).
+    /// </summary>
     [ModuleInitializer]
     internal static void UseTemporaryUserFolders()
     {
         var home = Directory.CreateTempSubdirectory("sitefiler-home-").FullName;
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(home, "data"));
+        foreach (var (name, value) in new[] { ("HOME", home), ("XDG_DATA_HOME", System.IO.Path.Combine(home, "data")) })
+        {
+            Environment.SetEnvironmentVariable(name, value);
+            if (!OperatingSystem.IsWindows()) SetNativeEnvironment(name, value, 1);
+        }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(home, recursive: true);
     }
+
+    [DllImport("libc.so.6", EntryPoint = "setenv")]
+    private static extern int SetNativeEnvironment(string name, string value, int overwrite);
 }
