@@ -45,7 +45,7 @@ public sealed partial class PhotoCategorizer
             var session = new InferenceSession(modelBytes.ToArray());
             return new PhotoCategorizer(session, categories.ToArray(), embeddings.ToArray());
         }
-        catch (Exception ex) when (ex is OnnxRuntimeException or IOException)
+        catch (Exception ex) when (ex is OnnxRuntimeException or IOException or DllNotFoundException or TypeInitializationException)
         {
             return null;
         }
