@@ -4,7 +4,7 @@ namespace SiteFiler.Tests;
 
 public class PhotoFilerTests
 {
-    private static Task<FilingSummary> File(PhotoCluster cluster, string output, CategoryFolderMode mode = CategoryFolderMode.None)
+    private static Task<FilingSummary> FileClusterAsync(PhotoCluster cluster, string output, CategoryFolderMode mode = CategoryFolderMode.None)
         => PhotoFiler.FileClustersAsync([cluster], output, new GhostCatalog(), true, true, null, CancellationToken.None, mode);
 
     [Fact]
@@ -16,18 +16,18 @@ public class PhotoFilerTests
         cluster.Photos.Add(tmp.Photo("b.jpg", "second", ocr: "Lumber delivery for the deck"));
         var output = Path.Combine(tmp.Path, "out");
 
-        var summary = await File(cluster, output);
+        var summary = await FileClusterAsync(cluster, output);
 
         var folder = Path.Combine(output, "Events", "Smith", "2024-03-15");
         Assert.Equal(2, summary.PhotosCopied);
-        Assert.True(System.IO.File.Exists(Path.Combine(folder, "a.jpg")));
+        Assert.True(File.Exists(Path.Combine(folder, "a.jpg")));
         var catalog = new GhostCatalog();
         catalog.Load(Path.Combine(output, "ghost_catalog.json"));
         var hit = Assert.Single(catalog.Search("lumber"));
         Assert.Equal(Path.Combine(folder, "b.jpg"), hit.FiledPath);
-        Assert.True(System.IO.File.Exists(Path.Combine(folder, "job_manifest.json")));
-        Assert.True(System.IO.File.Exists(Path.Combine(folder, "Job_Photo_Sheet.html")));
-        Assert.Equal("Lumber delivery for the deck", System.IO.File.ReadAllText(Path.Combine(folder, "b.jpg.ocr.txt")));
+        Assert.True(File.Exists(Path.Combine(folder, "job_manifest.json")));
+        Assert.True(File.Exists(Path.Combine(folder, "Job_Photo_Sheet.html")));
+        Assert.Equal("Lumber delivery for the deck", File.ReadAllText(Path.Combine(folder, "b.jpg.ocr.txt")));
     }
 
     [Fact]
@@ -38,15 +38,15 @@ public class PhotoFilerTests
         var output = Path.Combine(tmp.Path, "out");
         var cluster = new PhotoCluster { Date = new DateOnly(2024, 3, 15), CustomCustomerFolder = "Smith" };
         cluster.Photos.Add(tmp.Photo("a.jpg", "first"));
-        await File(cluster, output);
+        await FileClusterAsync(cluster, output);
 
-        var again = await File(cluster, output);
+        var again = await FileClusterAsync(cluster, output);
         var clash = new PhotoCluster { Date = new DateOnly(2024, 3, 15), CustomCustomerFolder = "Smith" };
         clash.Photos.Add(other.Photo("a.jpg", "another picture"));
-        await File(clash, output);
+        await FileClusterAsync(clash, output);
 
         Assert.Equal((0, 1), (again.PhotosCopied, again.DuplicatesSkipped));
-        Assert.Equal("another picture", System.IO.File.ReadAllText(Path.Combine(output, "Events", "Smith", "2024-03-15", "a_2.jpg")));
+        Assert.Equal("another picture", File.ReadAllText(Path.Combine(output, "Events", "Smith", "2024-03-15", "a_2.jpg")));
     }
 
     [Fact]
@@ -65,10 +65,10 @@ public class PhotoFilerTests
             cluster.Photos.Add(photo);
             var output = Path.Combine(tmp.Path, mode.ToString());
 
-            await File(cluster, output, mode);
+            await FileClusterAsync(cluster, output, mode);
 
             Assert.Equal(Path.Combine(output, expected), photo.FiledPath);
-            Assert.True(System.IO.File.Exists(photo.FiledPath));
+            Assert.True(File.Exists(photo.FiledPath));
         }
     }
 }
