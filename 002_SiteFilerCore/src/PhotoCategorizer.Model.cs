@@ -39,7 +39,7 @@ public sealed partial class PhotoCategorizer
                     embedding[i] = reader.ReadSingle();
                 }
 
-                embeddings.Add(embedding);
+                embeddings.Add(Normalize(embedding));
             }
 
             var session = new InferenceSession(modelBytes.ToArray());
@@ -71,11 +71,12 @@ public sealed partial class PhotoCategorizer
         using var results = session.Run(new[] { NamedOnnxValue.CreateFromTensor(inputName, input) });
         var image = Normalize(results.First().AsEnumerable<float>().ToArray());
 
-        // Logits are the scaled cosines against each prompt; softmax turns them into probabilities.
+        // Logits are the scaled cosines against each prompt (normalised when loaded); softmax turns
+        // them into probabilities.
         var logits = new float[promptEmbeddings.Length];
         for (var i = 0; i < logits.Length; i++)
         {
-            var prompt = Normalize(promptEmbeddings[i]);
+            var prompt = promptEmbeddings[i];
             var dot = 0f;
             for (var d = 0; d < image.Length && d < prompt.Length; d++)
             {
@@ -83,11 +84,6 @@ public sealed partial class PhotoCategorizer
             }
 
             logits[i] = LogitScale * dot;
-        }
-
-        if (logits.Length == 0)
-        {
-            return (null, 0f);
         }
 
         var max = logits.Max();
