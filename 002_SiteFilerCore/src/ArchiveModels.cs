@@ -42,7 +42,7 @@ public sealed class JobPhoto : INotifyPropertyChanged
     public ContractorDocKind DocKind
     {
         get => docKind;
-        set { if (docKind != value) { docKind = value; OnPropertyChanged(); OnPropertyChanged(nameof(DocKindLabel)); OnPropertyChanged(nameof(BadgeBackground)); OnPropertyChanged(nameof(BadgeForeground)); } }
+        set { if (docKind != value) { docKind = value; OnPropertyChanged(); OnPropertyChanged(nameof(DocKindLabel)); OnPropertyChanged(nameof(TagsLabel)); OnPropertyChanged(nameof(BadgeBackground)); OnPropertyChanged(nameof(BadgeForeground)); } }
     }
 
     public PhotoCategory Category
@@ -243,6 +243,7 @@ public sealed class PhotoCluster : INotifyPropertyChanged
                 // raised here. Those fields were written to bypass their own setters, so their
                 // notifications must be sent by hand.
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(CustomCustomerFolder));
                 OnPropertyChanged(nameof(TargetCustomerFolder));
                 OnPropertyChanged(nameof(TargetRelativePath));
                 OnPropertyChanged(nameof(HeaderTitle));
@@ -276,7 +277,7 @@ public sealed class PhotoCluster : INotifyPropertyChanged
     public bool IsFiled
     {
         get => isFiled;
-        set { if (isFiled != value) { isFiled = value; OnPropertyChanged(); OnPropertyChanged(nameof(MatchBadgeText)); } }
+        set { if (isFiled != value) { isFiled = value; OnPropertyChanged(); OnPropertyChanged(nameof(MatchBadgeText)); OnPropertyChanged(nameof(MatchBadgeBackground)); OnPropertyChanged(nameof(MatchBadgeForeground)); } }
     }
 
     public double? CenterLatitude { get; set; }

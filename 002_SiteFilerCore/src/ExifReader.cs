@@ -488,7 +488,7 @@ namespace SiteFiler.Core
             // All offsets here are relative to the TIFF header start. Each IFD is a u16 count
             // followed by 12-byte entries.
             uint ifd0 = ReadU32(tiff, 4, le);
-            if (ifd0 + 2 > tiff.Length) return;
+            if ((long)ifd0 + 2 > tiff.Length) return;
 
             string? make = null, model = null;
             uint exifIfd = 0, gpsIfd = 0;
@@ -512,8 +512,8 @@ namespace SiteFiler.Core
                     case 0x8769: exifIfd = value; break;
                     case 0x8825: gpsIfd = value; break;
                     // IFD0 DateTime is used only when no date has been found yet. DateTimeOriginal
-                    // or Digitized in the Exif sub-IFD overrides it afterwards, and the later of
-                    // those two tags wins.
+                    // or Digitized in the Exif sub-IFD overrides it afterwards, and the original
+                    // wins over the digitized date.
                     case 0x0132: if (dateTaken == null) dateTaken = ParseExifDate(ReadAscii(tiff, type, count, e + 8, value)); break;
                     case 0x010E: if (comment == null) comment = ReadAscii(tiff, type, count, e + 8, value); break;
                 }
@@ -531,7 +531,8 @@ namespace SiteFiler.Core
 
             // Exif sub-IFD: DateTimeOriginal, UserComment, real pixel size.
             uint pxX = 0, pxY = 0;
-            if (exifIfd > 0 && exifIfd + 2 <= tiff.Length)
+            bool original = false;
+            if (exifIfd > 0 && (long)exifIfd + 2 <= tiff.Length)
             {
                 ushort n = ReadU16(tiff, (int)exifIfd, le);
                 for (int i = 0; i < Math.Min(n, (ushort)64); i++)
@@ -546,7 +547,7 @@ namespace SiteFiler.Core
                     if (tag is 0x9003 or 0x9004)
                     {
                         var t = ParseExifDate(ReadAscii(tiff, type, count, e + 8, value));
-                        if (t != null) dateTaken = t;
+                        if (t != null && !original) { dateTaken = t; original = tag == 0x9003; }
                         continue;
                     }
                     if (tag == 0x9286) // UserComment
@@ -564,7 +565,7 @@ namespace SiteFiler.Core
                     resolution = $"{pxX} × {pxY}";
             }
 
-            if (gpsIfd > 0 && gpsIfd + 2 <= tiff.Length)
+            if (gpsIfd > 0 && (long)gpsIfd + 2 <= tiff.Length)
             {
                 ushort n = ReadU16(tiff, (int)gpsIfd, le);
                 string latRef = "N", lonRef = "E";
@@ -599,7 +600,7 @@ namespace SiteFiler.Core
         {
             // A coordinate must be three RATIONALs (type 5), always stored out of line since 24
             // bytes exceed the 4-byte inline space.
-            if (type != 5 || count < 3 || offset + 24 > tiff.Length) return null;
+            if (type != 5 || count < 3 || (long)offset + 24 > tiff.Length) return null;
             double d = ReadRational(tiff, (int)offset, le);
             double m = ReadRational(tiff, (int)offset + 8, le);
             double s = ReadRational(tiff, (int)offset + 16, le);
@@ -633,7 +634,7 @@ namespace SiteFiler.Core
         {
             // Values of 8 bytes or less hold only the character-code prefix. Text is decoded as
             // UTF-8 whatever the prefix says.
-            if (count <= 8 || count > 8192 || offset + count > tiff.Length) return null;
+            if (count <= 8 || count > 8192 || (long)offset + count > tiff.Length) return null;
             var raw = tiff.Slice((int)offset, (int)count);
             var text = raw[8..]; // skip the "ASCII\0\0\0" / "UNICODE\0" code-character prefix
             return Encoding.UTF8.GetString(text).Trim('\0', ' ');

@@ -28,6 +28,7 @@ public static partial class OcrEngine
         {
             return;
         }
+        LastProblems = Array.Empty<string>();
 
         var needsWinRtOcr = new List<JobPhoto>();
         for (var i = 0; i < photos.Count; i++)
@@ -51,7 +52,7 @@ public static partial class OcrEngine
                             : photo.OcrText + "\n" + hardOcr;
                     }
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
                 }
             }

@@ -42,7 +42,7 @@ public static class WindowsImageLoader
             bi.BeginInit();
             bi.CacheOption    = BitmapCacheOption.OnLoad;
             bi.CreateOptions  = BitmapCreateOptions.IgnoreColorProfile;
-            bi.UriSource      = new Uri(path, UriKind.Absolute);
+            bi.UriSource      = new Uri(Path.GetFullPath(path), UriKind.Absolute);
             // Only the shorter side is pinned, so WIC keeps the aspect ratio; a 4000×3000 photo
             // decodes to about 299×224.
             if (nativeW <= nativeH) bi.DecodePixelWidth  = 224;

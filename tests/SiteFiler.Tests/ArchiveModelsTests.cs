@@ -22,12 +22,15 @@ public class ArchiveModelsTests
         var job = new GalviNorJob { CustomerName = "Smith Family", JobName = "Deck" };
         var unscored = new PhotoCluster { Date = new DateOnly(2024, 3, 15), MatchedJob = job };
         var scored = new PhotoCluster { Date = new DateOnly(2024, 3, 15), MatchConfidence = 60 };
+        var raised = new List<string?>();
+        scored.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         scored.MatchedJob = job;
 
         Assert.Equal("Smith Family", unscored.CustomCustomerFolder);
         Assert.Equal(100, unscored.MatchConfidence);
         Assert.Equal("Assigned to Smith Family — Deck", unscored.MatchReason);
         Assert.Equal(60, scored.MatchConfidence);
+        Assert.Contains(nameof(PhotoCluster.CustomCustomerFolder), raised);
     }
 
     [Fact]

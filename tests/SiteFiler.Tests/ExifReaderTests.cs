@@ -25,6 +25,24 @@ public class ExifReaderTests
     }
 
     [Fact]
+    public void AUserCommentOffsetNearTheTopOfTheRangeIsPassedOver()
+    {
+        using var tmp = new TempDir();
+        var tagged = Tagged();
+        // The Exif sub-IFD's one entry becomes a UserComment whose offset wraps past 2^32.
+        var entry = tagged.AsSpan().IndexOf(new byte[] { 0x03, 0x90, 0x02, 0x00 });
+        tagged[entry] = 0x86; tagged[entry + 1] = 0x92;
+        BitConverter.GetBytes(0xFFFFFFF0u).CopyTo(tagged, entry + 8);
+        var path = Path.Combine(tmp.Path, "photo.jpg");
+        File.WriteAllBytes(path, tagged);
+
+        var meta = ExifReader.ReadMetadata(path);
+
+        Assert.Equal("Samsung SM-S928U", meta.CameraModel);
+        Assert.Equal("North wall", meta.EmbeddedComment);
+    }
+
+    [Fact]
     public void NonJpegInputIsReturnedUnchangedAndPngHeadersGiveTheSize()
     {
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0x04, 0x38, 0, 0, 0x09, 0x24];
