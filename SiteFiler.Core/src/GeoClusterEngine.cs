@@ -1,5 +1,3 @@
-using SiteFiler.Core;
-
 namespace SiteFiler.Core
 {
     /// <summary>
@@ -101,7 +99,7 @@ namespace SiteFiler.Core
                 }
 
                 // Pass 2: Assign untagged photos to nearest spatial cluster via time-gap proximity
-                var untaggedClusters = new List<JobPhoto>();
+                var untaggedPhotos = new List<JobPhoto>();
                 foreach (var p in dayTimeOnly)
                 {
                     PhotoCluster? nearest = null;
@@ -136,17 +134,17 @@ namespace SiteFiler.Core
                     }
                     else
                     {
-                        untaggedClusters.Add(p);
+                        untaggedPhotos.Add(p);
                     }
                 }
 
                 // Pass 3: Bundle completely un-tagged photos into chronological no-GPS session bins
-                if (untaggedClusters.Count > 0)
+                if (untaggedPhotos.Count > 0)
                 {
                     PhotoCluster? currentSessionBin = null;
                     DateTimeOffset? lastPhotoTime = null;
 
-                    foreach (var p in untaggedClusters.OrderBy(p => p.DateTaken))
+                    foreach (var p in untaggedPhotos.OrderBy(p => p.DateTaken))
                     {
                         // A new bin starts for the first photo or after a gap over
                         // workdayGapHours; with 6 h, photos at 08:00 and 15:00 land in separate

@@ -44,12 +44,12 @@ public static partial class OcrEngine
                 {
                     // A sidecar is appended to any OCR text the photo already carries rather than
                     // replacing it; blank or unreadable sidecars are ignored.
-                    var hardOcr = (await File.ReadAllTextAsync(txtPath, ct).ConfigureAwait(false)).Trim();
-                    if (!string.IsNullOrWhiteSpace(hardOcr))
+                    var sidecarText = (await File.ReadAllTextAsync(txtPath, ct).ConfigureAwait(false)).Trim();
+                    if (!string.IsNullOrWhiteSpace(sidecarText))
                     {
                         photo.OcrText = string.IsNullOrWhiteSpace(photo.OcrText)
-                            ? hardOcr
-                            : photo.OcrText + "\n" + hardOcr;
+                            ? sidecarText
+                            : photo.OcrText + "\n" + sidecarText;
                     }
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
