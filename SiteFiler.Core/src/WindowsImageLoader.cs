@@ -45,8 +45,8 @@ public static class WindowsImageLoader
             bi.UriSource      = new Uri(Path.GetFullPath(path), UriKind.Absolute);
             // Only the shorter side is pinned, so WIC keeps the aspect ratio; a 4000×3000 photo
             // decodes to about 299×224.
-            if (nativeW <= nativeH) bi.DecodePixelWidth  = 224;
-            else                    bi.DecodePixelHeight = 224;
+            if (nativeW <= nativeH) bi.DecodePixelWidth  = PhotoCategorizer.ImageSize;
+            else                    bi.DecodePixelHeight = PhotoCategorizer.ImageSize;
             bi.EndInit();
             // Freezing makes the bitmap immutable and usable from threads other than the one that
             // created it.
@@ -71,18 +71,18 @@ public static class WindowsImageLoader
             int cropX0 = (w - side) / 2;
             int cropY0 = (h - side) / 2;
 
-            var rgb = new byte[224 * 224 * 3];
-            for (int y = 0; y < 224; y++)
+            var rgb = new byte[PhotoCategorizer.ImageSize * PhotoCategorizer.ImageSize * 3];
+            for (int y = 0; y < PhotoCategorizer.ImageSize; y++)
             {
                 // Nearest-neighbour sampling of the crop square; with side 300, row 223 maps to
                 // 223*300/224 = 298, and Math.Min keeps the index at most side - 1.
-                int srcY = cropY0 + Math.Min(side - 1, y * side / 224);
-                for (int x = 0; x < 224; x++)
+                int srcY = cropY0 + Math.Min(side - 1, y * side / PhotoCategorizer.ImageSize);
+                for (int x = 0; x < PhotoCategorizer.ImageSize; x++)
                 {
-                    int srcX = cropX0 + Math.Min(side - 1, x * side / 224);
+                    int srcX = cropX0 + Math.Min(side - 1, x * side / PhotoCategorizer.ImageSize);
                     // Stride is w*3 with no padding, matching the buffer passed to CopyPixels.
                     int s = srcY * stride + srcX * 3;
-                    int d = (y * 224 + x) * 3;
+                    int d = (y * PhotoCategorizer.ImageSize + x) * 3;
                     rgb[d]     = fullBytes[s];
                     rgb[d + 1] = fullBytes[s + 1];
                     rgb[d + 2] = fullBytes[s + 2];
