@@ -461,12 +461,10 @@ namespace SiteFiler.Core
             // Fallback order: Exif date, then date in file name, then last-write time, then
             // creation time, then the current time. The returned DateTaken is therefore never
             // null.
-            DateTimeOffset effectiveDate = dateTaken 
-                ?? ParseDateFromFileName(fileName) 
-                ?? fallbackModified 
-                ?? fallbackCreated 
-                ?? System.DateTimeOffset.UtcNow;
-            dateTaken ??= effectiveDate;
+            dateTaken ??= ParseDateFromFileName(fileName)
+                ?? fallbackModified
+                ?? fallbackCreated
+                ?? DateTimeOffset.UtcNow;
 
             return new ExifMetadata(dateTaken, lat, lon, camera, resolution, comment);
         }
@@ -831,9 +829,9 @@ namespace SiteFiler.Core
             if (hasGps)
             {
                 gpsIfdOffset = (uint)ms.Position;
-                double bLat = latitude!.Value, bLon = longitude!.Value;
-                byte latRefByte = (byte)(bLat < 0 ? 'S' : 'N');
-                byte lonRefByte = (byte)(bLon < 0 ? 'W' : 'E');
+                double lat = latitude!.Value, lon = longitude!.Value;
+                byte latRefByte = (byte)(lat < 0 ? 'S' : 'N');
+                byte lonRefByte = (byte)(lon < 0 ? 'W' : 'E');
 
                 // Rationals follow the 4-entry GPS IFD: 2 count bytes + 48 entry bytes + 4 link
                 // bytes = 54 bytes past its start. Latitude takes the first 24 bytes (three 8-byte
@@ -854,8 +852,8 @@ namespace SiteFiler.Core
                 w.Write(rationalsOffset + 24);
                 w.Write((uint)0); // next IFD
 
-                WriteDmsRationals(w, Math.Abs(bLat));
-                WriteDmsRationals(w, Math.Abs(bLon));
+                WriteDmsRationals(w, Math.Abs(lat));
+                WriteDmsRationals(w, Math.Abs(lon));
             }
 
             // Patch IFD0 entries now that all offsets are known
