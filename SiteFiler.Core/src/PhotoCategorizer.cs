@@ -49,10 +49,7 @@ public sealed partial class PhotoCategorizer : IDisposable
             return PhotoCategory.Screenshots;
         }
 
-        // The second clause is already covered by the first, so only the three kinds listed decide
-        // the outcome.
-        if (photo.DocKind is ContractorDocKind.PermitCard or ContractorDocKind.DeliveryTicket or ContractorDocKind.WhiteboardNotes
-            || photo.DocKind == ContractorDocKind.PermitCard && photo.Tags.Contains("Permit Card"))
+        if (photo.DocKind is ContractorDocKind.PermitCard or ContractorDocKind.DeliveryTicket or ContractorDocKind.WhiteboardNotes)
         {
             // A specific category from the picture model still wins over the paperwork rule;
             // Documents is forced only when the model gave nothing, Misc or Documents.
